@@ -8,7 +8,7 @@ using GalaSoft.MvvmLight.Threading;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.Models;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.Windows;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Keysight.Infiniium.Apps.UsbTypeCIaController
 {

@@ -467,9 +467,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
         internal string ReadI2CData(byte deviceAddress, uint readAddress, uint numAddressBytes, uint numBytesToRead, uint timeoutMs)
         {
             Report("Reading from I2C");
-            // The read address is cut to one byte, so only 0 to 255 is used, and numAddressBytes
-            // is ignored; for example 0x1A3 reads from 0xA3.
-            byte[] bytes = mCypressDriver.I2cRead(deviceAddress, (byte)readAddress, numBytesToRead, timeoutMs);
+            byte[] bytes = mCypressDriver.I2cRead(deviceAddress, readAddress, numAddressBytes, numBytesToRead, timeoutMs);
             if (bytes != null)
             {
                 Report("I2C read successful");
@@ -487,7 +485,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             Report("Writing to I2C");
             // Parse throws on text that is not hex; an odd digit count is a format error too.
             byte[] bytes = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(hexData).Value;
-            bool result = mCypressDriver.I2cWrite(deviceAddress, (byte)writeAddress, bytes, timeoutMs);
+            bool result = mCypressDriver.I2cWrite(deviceAddress, writeAddress, numAddressBytes, bytes, timeoutMs);
             if (result)
             {
                 Report("I2C write successful");

@@ -665,7 +665,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
                 {
                     return;
                 }
-                mModel.Mode = IsManualMode ? InteractionMode.Manual : InteractionMode.Auto;
+                mModel.Mode = IsManualMode ? InteractionMode.Manual : InteractionMode.Operations;
                 AutoModeControlsVisibility = value ? Visibility.Collapsed : Visibility.Visible;
                 ManualModeControlsVisibility = value ? Visibility.Visible : Visibility.Collapsed;
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Ccl.Application.Gui.Common;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels;
 
@@ -15,6 +16,18 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Windows
         public MainWindow()
         {
             InitializeComponent();
+
+            Title += " ";
+            Title += new AssemblyName(Assembly.GetExecutingAssembly().FullName).Version;
+
+            // The locator comes from the window's own resources, so it exists only after
+            // InitializeComponent has loaded them.
+            ViewModelLocator viewModelLocator = ((ViewModelLocator)Resources["Locator"]);
+            DataContext = viewModelLocator.Main;
+            // The combo box is given the same view model explicitly, so it binds to Main whatever
+            // DataContext its container has.
+            OperationSelectionComboBox.DataContext = viewModelLocator.Main;
+
             // Taken once after InitializeComponent, so the window keeps the same view model
             // instance for its lifetime.
             mMainViewModel = new ViewModelLocator().Main;
