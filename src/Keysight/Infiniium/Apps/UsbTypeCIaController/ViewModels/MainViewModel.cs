@@ -53,6 +53,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
         private bool mIsWriteAllowed;
         private ObservableCollection<bool> mIsPinOutput = new ObservableCollection<bool>();
         private bool mAreSelectedSettingsValid;
+        private ControlLineOperation mSelectedOperation;
 
         private string mFastestToggleGpio = "0";
         private string mFastestToggleNumOfTimes = "1000";
@@ -378,6 +379,17 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
             get { return mAreSelectedSettingsValid; }
 
             set { Set(() => AreSelectedSettingsValid, ref mAreSelectedSettingsValid, value); }
+        }
+
+        public ControlLineOperation SelectedOperation
+        {
+            get { return mSelectedOperation; }
+
+            set
+            {
+                Set(() => SelectedOperation, ref mSelectedOperation, value);
+                mModel.SelectCypressConfiguration(value);
+            }
         }
 
         public string FastestToggleGpio
