@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using Keysight.Infiniium.Apps.UsbTypeCIaController;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.Models;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.N7018A;
@@ -155,6 +157,28 @@ namespace UsbTypeCIaController.Tests
 
             Assert.Null(mOldDriver.SpiRead(new CypressDriver.SpiReadFlashRequest(0x3FFFFF, 2, TimeoutMs)));
             Assert.StartsWith("SPI read failed", mMessages.Last());
+        }
+
+        [Fact]
+        public void SpiReadToAFileThatCannotBeMadeRestoresTheSelectLine()
+        {
+            // MainModel's constructor also builds the WPF view model, which does not run here, so
+            // the model is given the fixture's drivers and a log the way the constructor joins them.
+            var model = (MainModel)FormatterServices.GetUninitializedObject(typeof(MainModel));
+            string log = Path.GetTempFileName();
+            typeof(MainModel).GetField("mLogFullPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, log);
+            typeof(MainModel).GetField("mOldCypressDriver", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, mOldDriver);
+            typeof(MainModel).GetField("mCypressDriver", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, mDriver);
+            try
+            {
+                Assert.False(model.ReadSpiFlashToFile("", 0, 2, TimeoutMs));
+                Assert.Equal(0, mOldDriver.Device.GetGpio(14));
+                Assert.Contains("Could not read SPI flash to file", File.ReadAllText(log));
+            }
+            finally
+            {
+                File.Delete(log);
+            }
         }
 
         [Fact]

@@ -77,14 +77,18 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController
         }
 
         /// <summary>
-        /// Only the first process found by name is brought forward; if there are none, nothing
-        /// happens.
+        /// Only the first other process found by name is brought forward; if there are none,
+        /// nothing happens.
         /// </summary>
         private static void mBringExistingProgramInstanceToForeground(string assemblyName)
         {
             Process[] existingInstances = Process.GetProcessesByName(assemblyName);
+            int currentProcessId = Process.GetCurrentProcess().Id;
             foreach (Process existingInstance in existingInstances)
             {
+                // This copy is found by name too, and has no window to bring forward.
+                if (existingInstance.Id == currentProcessId)
+                    continue;
                 IntPtr existingWindowHandle = existingInstance.MainWindowHandle;
                 // A minimized window is restored first, because bringing it to the foreground
                 // alone leaves it minimized.

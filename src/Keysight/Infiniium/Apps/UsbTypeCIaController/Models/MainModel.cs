@@ -587,10 +587,12 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException
+                || exception is ArgumentException || exception is NotSupportedException)
             {
-                //catch file exist exception
-                Report("File already exists, cancelling read. File path: " + filePath);
+                // The file exists, can't be made there, or can't be written: the cause is shown,
+                // and the select line is still restored below.
+                Report("Could not read SPI flash to file (" + exception.Message + "), cancelling read. File path: " + filePath);
             }
             //restore gpio settings 
             if (oldGpioVal == 0)

@@ -755,8 +755,11 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
                 }
 
                 // This runs even when the new text was rejected, so the count is recomputed from
-                // the buffer that was kept.
-                SpiNumBytesToWrite = (uint)Math.Ceiling(SpiWriteBuffer.Length / 2.0);
+                // the buffer that was kept, once there is one.
+                if (SpiWriteBuffer != null)
+                {
+                    SpiNumBytesToWrite = (uint)Math.Ceiling(SpiWriteBuffer.Length / 2.0);
+                }
             }
         }
 
