@@ -42,7 +42,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController
                     string assemblyName = Assembly.GetExecutingAssembly().GetName().Name;
                     // A second instance hands focus to the running one and shuts down without
                     // building the model, so the log files are not rotated again.
-                    mBringExistingProgramInstanceToForeground(assemblyName);
+                    BringExistingProgramInstanceToForeground(assemblyName);
                     Shutdown();
                     return;
                 }
@@ -80,7 +80,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController
         /// Only the first other process found by name is brought forward; if there are none,
         /// nothing happens.
         /// </summary>
-        private static void mBringExistingProgramInstanceToForeground(string assemblyName)
+        private static void BringExistingProgramInstanceToForeground(string assemblyName)
         {
             Process[] existingInstances = Process.GetProcessesByName(assemblyName);
             int currentProcessId = Process.GetCurrentProcess().Id;

@@ -23,7 +23,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
     class MainViewModel : ViewModelBase
     {
         /// <summary>
-        /// Marker name passed to UdpatePropertyfromModel to refresh every model-derived property in
+        /// Marker name passed to UpdatePropertyFromModel to refresh every model-derived property in
         /// one pass.
         /// </summary>
         private const string AllProperties = "AllProperties";
@@ -112,7 +112,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
             CancelUnwrittenChangesRelayCommand = new RelayCommand(CancelUnwrittenChangesClicked);
             WriteDefaultsRelayCommand = new RelayCommand(WriteDefaultsClicked);
             WriteRelayCommand = new RelayCommand(WriteClicked);
-            ValidateCotrolLineSettingsRelayCommand = new RelayCommand(ValidateCotrolLineSettingsClicked);
+            ValidateControlLineSettingsRelayCommand = new RelayCommand(ValidateControlLineSettingsClicked);
             FastestToggleRelayCommand = new RelayCommand(FastestToggleClicked);
             ReadPinValuesRelayCommand = new RelayCommand(ReadPinValuesClicked);
             ReadI2CDataRelayCommand = new RelayCommand(ReadI2CDataClicked);
@@ -821,7 +821,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
 
         public RelayCommand WriteDefaultsRelayCommand { get; private set; }
 
-        public RelayCommand ValidateCotrolLineSettingsRelayCommand { get; private set; }
+        public RelayCommand ValidateControlLineSettingsRelayCommand { get; private set; }
 
         public RelayCommand WriteRelayCommand { get; private set; }
 
@@ -863,7 +863,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
             UpdateGuiAfterValueChange();
             
             // Call this at the end
-            UdpatePropertyfromModel(AllProperties);
+            UpdatePropertyFromModel(AllProperties);
         }
 
         private void ModelOnNewMessage(object sender, MessageEventArgs e)
@@ -873,10 +873,10 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
 
         private void ModelOnPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            UdpatePropertyfromModel(e.PropertyName);
+            UpdatePropertyFromModel(e.PropertyName);
         }
 
-        private void UdpatePropertyfromModel(string propertyName)
+        private void UpdatePropertyFromModel(string propertyName)
         {
             // Startup completion and the initial full refresh both clear any pending write state.
             if (propertyName == AllProperties || propertyName == ObservableObject.GetPropertyName(() => mModel.IsStartupComplete))
@@ -991,7 +991,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
             }
         }
 
-        private void ValidateCotrolLineSettingsClicked()
+        private void ValidateControlLineSettingsClicked()
         {
             mModel.ValidateRequested();
         }
