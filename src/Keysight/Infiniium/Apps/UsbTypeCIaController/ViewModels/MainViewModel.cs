@@ -58,7 +58,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels
         private string mFastestToggleGpio = "0";
         private string mFastestToggleNumOfTimes = "1000";
 
-        private string mI2cDeviceAddress = "38";
+        private string mI2cDeviceAddress = I2C_ADDR_TI_PART;
         private uint mI2cTimeout = 1000;
         private string mI2cWriteAddress = "0";
         private uint mNumI2cWriteAddrChars = 2;
