@@ -168,7 +168,7 @@ namespace UsbTypeCIaController.Tests
             string log = Path.GetTempFileName();
             typeof(MainModel).GetField("mLogFullPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, log);
             typeof(MainModel).GetField("mOldCypressDriver", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, mOldDriver);
-            typeof(MainModel).GetField("mCypressDriver", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, mDriver);
+            typeof(MainModel).GetField("mN7018ADriver", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(model, mDriver);
             try
             {
                 Assert.False(model.ReadSpiFlashToFile("", 0, 2, TimeoutMs));

@@ -6,7 +6,6 @@ using System.Reflection;
 using GalaSoft.MvvmLight;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.N7018A;
 using Keysight.Infiniium.Apps.UsbTypeCIaController.ViewModels;
-using OperationModel = Keysight.Infiniium.Apps.UsbTypeCIaController.N7018A.OperationModel;
 
 namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
 {
@@ -18,7 +17,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
         /// </summary>
         private const int SPI_SEL_GPIO_NUM = 14;
         private readonly CypressDriver mOldCypressDriver;
-        private readonly N7018ADriver mCypressDriver;
+        private readonly N7018ADriver mN7018ADriver;
         private readonly bool mIsManualModeAllowed;
         private readonly string mLogFullPath;
         private bool mIsCacheDirty;
@@ -53,7 +52,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             // Two drivers share the work: the older one holds the line cache, reads, writes and
             // SPI; the newer one connects, validates and handles I2C, ADC and programming.
             mOldCypressDriver = new CypressDriver(PostMessage, argsObject.IsCypressSim);
-            mCypressDriver = new N7018ADriver(DisplayDriverMessage);
+            mN7018ADriver = new N7018ADriver(DisplayDriverMessage);
 
             mSelectedCypressOperationModel = new OperationModel();
 
@@ -128,24 +127,24 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
         }
 
         internal int NumControlLinesForConnectedBoard
-        { get {return mCypressDriver.NumControlLinesForConnectedBoard; } }
+        { get {return mN7018ADriver.NumControlLinesForConnectedBoard; } }
 
 
         public List<string> ControlLineDisplayableNames
         {
-            get { var result = mCypressDriver.ControlLineDisplayableNames; return result; }
+            get { return mN7018ADriver.ControlLineDisplayableNames; }
 
         }
 
         public List<string> ControlLineDisplayableIds
         {
-            get { var result = mCypressDriver.ControlLineDisplayableIds; return result; }
+            get { return mN7018ADriver.ControlLineDisplayableIds; }
 
         }
 
         public List<bool> IsPinOutput
         {
-            get { var result = mCypressDriver.IsPinOutput; return result; }
+            get { return mN7018ADriver.IsPinOutput; }
 
         }
 
@@ -154,8 +153,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             get
             {
                 string errorMessage;
-                bool result = mCypressDriver.ValidateNextWriteCache(out errorMessage);
-                return result;
+                return mN7018ADriver.ValidateNextWriteCache(out errorMessage);
             }
         }
 
@@ -171,11 +169,11 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             // An existing connection is always dropped before connecting again.
             if (IsConnected)
             {
-                mCypressDriver.Disconnect();
+                mN7018ADriver.Disconnect();
                 IsConnected = false;
             }
 
-            bool success = mCypressDriver.Connect();
+            bool success = mN7018ADriver.Connect();
             if (success)
             {
                 mOldCypressDriver.Initialize();
@@ -207,7 +205,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
                 {
                     Report("Please check your connections and restart the application");
                 }
-                else if (mCypressDriver.IsSimulatedDevice)
+                else if (mN7018ADriver.IsSimulatedDevice)
                 {
                     Report("Please exit the application and check the command line options");
                 }
@@ -229,7 +227,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             if (IsConnected)
             {
                 Report("Disconnecting...");
-                mCypressDriver.Disconnect();
+                mN7018ADriver.Disconnect();
                 IsConnected = false;
             }
 
@@ -276,17 +274,17 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             if (
                 (mSelectedCypressOperationModel != null)
                 &&
-                (mSelectedCypressOperationModel.IsValid(mCypressDriver.NumControlLinesForConnectedBoard))
+                (mSelectedCypressOperationModel.IsValid(mN7018ADriver.NumControlLinesForConnectedBoard))
                 &&
                 (mSelectedCypressOperationModel.ID == config))
             {
                 return;
             }
 
-            OperationModel model = mOldCypressDriver.OperationModelContainer.OperationModels.Find(model1 => model1.ID == config);
+            OperationModel model = mOldCypressDriver.OperationModelContainer.OperationModels.Find(candidate => candidate.ID == config);
             // An operation that does not fit the board's number of control lines is rejected just
             // like an unknown one.
-            if (model == null || !model.IsValid(mCypressDriver.NumControlLinesForConnectedBoard))
+            if (model == null || !model.IsValid(mN7018ADriver.NumControlLinesForConnectedBoard))
             {
                 Report("Internal error: Tried to select unknown GPIO configuration (" + config + ")");
                 return;
@@ -300,7 +298,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
 
         internal bool IsPartialOperationSelected
         {
-            get { return (mSelectedCypressOperationModel != null && mSelectedCypressOperationModel.IsValid(mCypressDriver.NumControlLinesForConnectedBoard) && mSelectedCypressOperationModel.IsPartial); }
+            get { return (mSelectedCypressOperationModel != null && mSelectedCypressOperationModel.IsValid(mN7018ADriver.NumControlLinesForConnectedBoard) && mSelectedCypressOperationModel.IsPartial); }
         }
 
         internal void CancelChangesRequested()
@@ -313,20 +311,18 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
 
         internal bool ReadRequested()
         {
-            bool result = ReadFromHardware();
-            return result;
+            return ReadFromHardware();
         }
 
         internal bool WriteRequested()
         {
-            bool result = WriteToHardware();
-            return result;
+            return WriteToHardware();
         }
 
         internal void ValidateRequested()
         {
             string errorMessage;
-            bool isValid = mCypressDriver.ValidateNextWriteCache(out errorMessage);
+            bool isValid = mN7018ADriver.ValidateNextWriteCache(out errorMessage);
             if (isValid)
             {
                 Report("Settings are allowed.");
@@ -382,8 +378,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
                 return false;
             }
 
-            bool success = ReadFromHardwareImp(false);
-            return success;
+            return ReadFromHardwareImp(false);
         }
 
 
@@ -443,8 +438,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
                 return false;
             }
 
-            bool success = WriteToHardwareImp(false);
-            return success;
+            return WriteToHardwareImp(false);
         }
 
         private void IdentifyNextWriteConfiguration()
@@ -467,7 +461,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
         internal string ReadI2CData(byte deviceAddress, uint readAddress, uint numAddressBytes, uint numBytesToRead, uint timeoutMs)
         {
             Report("Reading from I2C");
-            byte[] bytes = mCypressDriver.I2cRead(deviceAddress, readAddress, numAddressBytes, numBytesToRead, timeoutMs);
+            byte[] bytes = mN7018ADriver.I2cRead(deviceAddress, readAddress, numAddressBytes, numBytesToRead, timeoutMs);
             if (bytes != null)
             {
                 Report("I2C read successful");
@@ -485,7 +479,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             Report("Writing to I2C");
             // Parse throws on text that is not hex; an odd digit count is a format error too.
             byte[] bytes = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(hexData).Value;
-            bool result = mCypressDriver.I2cWrite(deviceAddress, writeAddress, numAddressBytes, bytes, timeoutMs);
+            bool result = mN7018ADriver.I2cWrite(deviceAddress, writeAddress, numAddressBytes, bytes, timeoutMs);
             if (result)
             {
                 Report("I2C write successful");
@@ -525,7 +519,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
         {
             // writeAddress is not passed on; the whole file goes to the USB controller by the
             // driver's own rules.
-            bool result = mCypressDriver.ProgramUsbControllerFromFile(filePath, timeoutMs);
+            bool result = mN7018ADriver.ProgramUsbControllerFromFile(filePath, timeoutMs);
             if (result)
             {
                 Report("SPI flash programmed");
@@ -544,7 +538,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
 
         internal bool ProgramSpiFpgaFromFile(string filePath, uint timeoutMs)
         {
-            bool result = mCypressDriver.ProgramFpgaFromFile(filePath, timeoutMs);
+            bool result = mN7018ADriver.ProgramFpgaFromFile(filePath, timeoutMs);
             if (result)
             {
                 Report("FPGA programmed");
@@ -610,7 +604,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             UInt16 value = 0;
             try
             {
-                value = mCypressDriver.ReadRawAdcValue(adcChannelNumber);
+                value = mN7018ADriver.ReadRawAdcValue(adcChannelNumber);
 
             }
             catch (N7018ADriver.AdcReadFailedException exception)
@@ -626,7 +620,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             UInt16 value = 0;
             try
             {
-                value = mCypressDriver.ReadRawAdcValue(channel);
+                value = mN7018ADriver.ReadRawAdcValue(channel);
 
             }
             catch (N7018ADriver.AdcReadFailedException exception)
@@ -642,7 +636,7 @@ namespace Keysight.Infiniium.Apps.UsbTypeCIaController.Models
             double value = 0;
             try
             {
-                value = mCypressDriver.ReadConvertedAdcValue(channel);
+                value = mN7018ADriver.ReadConvertedAdcValue(channel);
 
             }
             catch (N7018ADriver.AdcReadFailedException exception)
